@@ -276,6 +276,7 @@ namespace VelreLin {
                                         decimal aLineTotal = aPrice * aQ * q;
 
                                         totalQty += (aQ * q);
+                                        calcSubtotal += aLineTotal;
 
                                         builder.TwoColumn("    + " + aName + (aQ > 1 ? " x" + aQ : ""), aLineTotal.ToString("0.00"), 42);
                                     }
