@@ -27,7 +27,8 @@ for i in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
 
 port=9100
 for name in Cashier KOT; do
-    if ! pgrep -f "TCP-LISTEN:$port," >/dev/null; then
+    if ! pgrep -f "OPEN:$out/$name.prn," >/dev/null; then
+        pkill -f "TCP-LISTEN:$port," || true
         setsid socat -u "TCP-LISTEN:$port,bind=127.0.0.1,reuseaddr,fork" "OPEN:$out/$name.prn,creat,append" </dev/null >/dev/null 2>&1 &
     fi
     lpadmin -p "$name" -E -v "socket://127.0.0.1:$port"

@@ -27,6 +27,11 @@ if [ -z "${DISPLAY:-}" ]; then
     pgrep -x trayer >/dev/null || trayer --edge top --align right --widthtype request --height 24 >/dev/null 2>&1 &
 fi
 
+# Mono keeps named mutexes within one process, so Program.Main's single-instance check can't see
+# another process here: this lock, held by the running program, stands in for it.
+exec 9>"$here/out/VelreLin.lock"
+flock -n 9 || { echo "start.sh: VelreLin is already running in the system tray" >&2; exit 1; }
+
 run="$here/out/run"
 mkdir -p "$run/Microsoft/Edge/Application"
 ln -sf "$here/msedge" "$run/Microsoft/Edge/Application/msedge.exe"
