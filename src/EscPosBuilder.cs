@@ -33,7 +33,7 @@ namespace VelreLin {
         public EscPosBuilder NormalSize() { return Add(GS, (byte)'!', 0); }
 
         public EscPosBuilder Line(string text) {
-            bytes.AddRange(Encoding.ASCII.GetBytes(text ?? ""));
+            bytes.AddRange(Encoding.ASCII.GetBytes(text));
             return Add(LF);
         }
 
