@@ -64,10 +64,11 @@ namespace VelreLin.Tests {
 
         // What the printer received after offset, once it holds the job's last line.
         private static string Received(string printer, long offset, string lastLine) {
+            string path = Path.Combine(OutDir, printer + ".prn");
             string text = "";
             for (int i = 0; i < 150 && !text.Contains(lastLine); i++) {
                 Thread.Sleep(200);
-                byte[] all = File.Exists(Path.Combine(OutDir, printer + ".prn")) ? File.ReadAllBytes(Path.Combine(OutDir, printer + ".prn")) : new byte[0];
+                byte[] all = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
                 text = all.Length > offset ? Encoding.ASCII.GetString(all, (int)offset, all.Length - (int)offset) : "";
             }
             Assert.Contains(lastLine, text);
