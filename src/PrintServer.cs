@@ -69,14 +69,19 @@ namespace VelreLin {
             var request = ctx.Request;
             var response = ctx.Response;
 
-            response.Headers.Add("Access-Control-Allow-Origin", "*");
+            // Only the POS and kitchen pages may call from a browser: another site's page is refused,
+            // and callers that send no Origin (tools on this machine) are served.
+            string origin = request.Headers["Origin"];
+            bool fromPos = origin == null || (config.PosUrl + "/").StartsWith(origin + "/", StringComparison.OrdinalIgnoreCase)
+                || (config.KitchenUrl + "/").StartsWith(origin + "/", StringComparison.OrdinalIgnoreCase);
+            if (fromPos && origin != null) response.Headers.Add("Access-Control-Allow-Origin", origin);
             response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             response.Headers.Add("Access-Control-Allow-Headers", "Content-Type, X-Requested-With");
             response.Headers.Add("Cache-Control", "no-cache, no-store, must-revalidate");
 
             if (request.HttpMethod == "OPTIONS") {
                 response.StatusCode = 200;
-                response.Close();
+                try { response.Close(); } catch { }
                 return;
             }
 
@@ -84,7 +89,10 @@ namespace VelreLin {
             object result = null;
 
             try {
-                if (path == "/status" || path == "/") {
+                if (!fromPos) {
+                    response.StatusCode = 403;
+                    result = new { error = "Forbidden" };
+                } else if (path == "/status" || path == "/") {
                     var installed = new List<string>();
                     foreach (string s in PrinterSettings.InstalledPrinters) {
                         installed.Add(s);
@@ -120,7 +128,7 @@ namespace VelreLin {
                     var data = serializer.Deserialize<Dictionary<string, object>>(body);
 
                     string preType = data.ContainsKey("printer") ? data["printer"].ToString() : "Cashier";
-                    string directive = data.ContainsKey("type") ? data["type"].ToString().ToLower() : "bill";
+                    string directive = data.ContainsKey("type") ? data["type"].ToString().ToLower() : (preType.Equals("Kot", StringComparison.OrdinalIgnoreCase) ? "kot" : "bill");
 
                     Dictionary<string, object> order = null;
                     if (data.ContainsKey("order") && data["order"] is Dictionary<string, object>) {
@@ -158,11 +166,14 @@ namespace VelreLin {
                 result = new { error = ex.Message };
             }
 
-            byte[] buffer = Encoding.UTF8.GetBytes(serializer.Serialize(result));
-            response.ContentType = "application/json";
-            response.ContentLength64 = buffer.Length;
-            response.OutputStream.Write(buffer, 0, buffer.Length);
-            response.Close();
+            // A client that has gone away makes the write throw; its answer is dropped.
+            try {
+                byte[] buffer = Encoding.UTF8.GetBytes(serializer.Serialize(result));
+                response.ContentType = "application/json";
+                response.ContentLength64 = buffer.Length;
+                response.OutputStream.Write(buffer, 0, buffer.Length);
+                response.Close();
+            } catch { }
         }
 
         // Convert daily bill number into letter + digit token
@@ -212,7 +223,7 @@ namespace VelreLin {
                 string cPhone = (order != null && order.ContainsKey("customer_phone") && order["customer_phone"] != null) ? order["customer_phone"].ToString().Trim() : "";
                 string orderNotes = (order != null && order.ContainsKey("order_notes") && order["order_notes"] != null) ? order["order_notes"].ToString().Trim() : "";
 
-                if (!string.IsNullOrEmpty(sTime) || (order != null && order.ContainsKey("status") && order["status"].ToString() == "scheduled")) {
+                if (!string.IsNullOrEmpty(sTime) || (order != null && order.ContainsKey("status") && order["status"] != null && order["status"].ToString() == "scheduled")) {
                     builder.AlignCenter().Bold(true).DoubleSize(false, true).Line("*** PRE-ORDER / PICKUP ***").Line(sTime).NormalSize().Bold(false);
                 }
 
@@ -399,7 +410,7 @@ namespace VelreLin {
                                 }
                             }
 
-                            if (item.ContainsKey("notes") && !string.IsNullOrEmpty(item["notes"].ToString())) builder.Line("    * " + item["notes"].ToString());
+                            if (item.ContainsKey("notes") && item["notes"] != null && !string.IsNullOrEmpty(item["notes"].ToString())) builder.Line("    * " + item["notes"].ToString());
                         }
                     }
                 }

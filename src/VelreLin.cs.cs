@@ -50,13 +50,13 @@ namespace VelreLin
             trayMenu.MenuItems.Add("-");
             
             trayMenu.MenuItems.Add(new MenuItem("🖨️ Test Cashier Printer", delegate(object s, EventArgs e) {
-                server.PrintTestSlip(config.CashierPrinter, "CASHIER BILL");
-                MessageBox.Show("Sent test slip to '" + config.CashierPrinter + "'!", "Test Print", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                bool ok = server.PrintTestSlip(config.CashierPrinter, "CASHIER BILL");
+                MessageBox.Show((ok ? "Sent test slip to '" : "Failed to send test slip to '") + config.CashierPrinter + "'!", "Test Print", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Error);
             }));
             
             trayMenu.MenuItems.Add(new MenuItem("🍳 Test KOT Printer", delegate(object s, EventArgs e) {
-                server.PrintTestSlip(config.KotPrinter, "KITCHEN (KOT)");
-                MessageBox.Show("Sent test ticket to '" + config.KotPrinter + "'!", "Test Print", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                bool ok = server.PrintTestSlip(config.KotPrinter, "KITCHEN (KOT)");
+                MessageBox.Show((ok ? "Sent test ticket to '" : "Failed to send test ticket to '") + config.KotPrinter + "'!", "Test Print", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Error);
             }));
             
             trayMenu.MenuItems.Add("-");
@@ -217,6 +217,7 @@ namespace VelreLin
             dlg.Controls.Add(txtKitchenUrl);
             dlg.Controls.Add(btnSave);
             dlg.ShowDialog();
+            dlg.Dispose();
         }
 
         /// <summary>

@@ -33,10 +33,11 @@ namespace VelreLin.Tests {
 
         public ServerTests(ServerFixture fixture) { this.fixture = fixture; }
 
-        private int Send(string method, string path, string body, out string text) {
+        private int Send(string method, string path, string body, out string text, string origin = null) {
             var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + fixture.Config.ServerPort + path);
             request.Method = method;
             request.Proxy = null;
+            if (origin != null) request.Headers["Origin"] = origin;
             if (body != null) {
                 byte[] data = Encoding.UTF8.GetBytes(body);
                 request.ContentType = "application/json";
@@ -46,14 +47,15 @@ namespace VelreLin.Tests {
             try { response = (HttpWebResponse)request.GetResponse(); } catch (WebException ex) { response = (HttpWebResponse)ex.Response; }
             using (response) {
                 text = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                Assert.Equal("*", response.Headers["Access-Control-Allow-Origin"]);
-                return (int)response.StatusCode;
+                int status = (int)response.StatusCode;
+                Assert.Equal(status == 403 ? null : origin, response.Headers["Access-Control-Allow-Origin"]);
+                return status;
             }
         }
 
-        private Dictionary<string, object> Json(string method, string path, string body, int status) {
+        private Dictionary<string, object> Json(string method, string path, string body, int status, string origin = null) {
             string text;
-            Assert.Equal(status, Send(method, path, body, out text));
+            Assert.Equal(status, Send(method, path, body, out text, origin));
             return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
         }
 
@@ -107,6 +109,15 @@ namespace VelreLin.Tests {
         }
 
         [Fact]
+        public void OnlyThePosPagesMayCallFromABrowser() {
+            long offset = Size("KOT");
+            Assert.Equal("Forbidden", Json("POST", "/print", "{\"type\":\"kot\",\"daily_bill_no\":7}", 403, "http://shop.example")["error"]);
+            Assert.Equal(true, Json("GET", "/test?printer=Kot", null, 200, "http://localhost")["success"]);
+            string printed = Received("KOT", offset, "Status: OK");
+            Assert.DoesNotContain("Bill#7", printed);
+        }
+
+        [Fact]
         public void SavedPrinterNameReachesTheRunningServer() {
             long offset = Size("KOT");
             fixture.Config.CashierPrinter = "KOT";
@@ -141,7 +152,7 @@ namespace VelreLin.Tests {
         [Fact]
         public void KotLeavesOutItemsTheKitchenDoesNotMake() {
             long offset = Size("KOT");
-            var result = Json("POST", "/print", "{\"type\":\"kot\",\"daily_bill_no\":3,\"items\":[{\"name\":\"Fish Bun\",\"qty\":2},"
+            var result = Json("POST", "/print", "{\"type\":\"kot\",\"daily_bill_no\":3,\"items\":[{\"name\":\"Fish Bun\",\"qty\":2,\"notes\":null},"
                 + "{\"name\":\"Cola\",\"qty\":1,\"requires_kod\":0}]}", 200);
             Assert.Equal(true, result["success"]);
             Assert.Equal("KOT", result["printer"]);
