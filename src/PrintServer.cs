@@ -110,8 +110,8 @@ namespace VelreLin {
                         }
                     };
                 } else if (path == "/test") {
-                    string preType = request.QueryString["printer"] ?? "Cashier";
-                    bool isKot = preType.Equals("Kot", StringComparison.OrdinalIgnoreCase);
+                    string requestedPrinter = request.QueryString["printer"] ?? "Cashier";
+                    bool isKot = requestedPrinter.Equals("Kot", StringComparison.OrdinalIgnoreCase);
                     string pName = isKot ? config.KotPrinter : config.CashierPrinter;
                     bool ok = PrintTestSlip(pName, isKot ? "KITCHEN (KOT)" : "CASHIER BILL");
                     result = new { 
@@ -127,8 +127,8 @@ namespace VelreLin {
 
                     var data = serializer.Deserialize<Dictionary<string, object>>(body);
 
-                    string preType = data.ContainsKey("printer") ? data["printer"].ToString() : "Cashier";
-                    string directive = data.ContainsKey("type") ? data["type"].ToString().ToLower() : (preType.Equals("Kot", StringComparison.OrdinalIgnoreCase) ? "kot" : "bill");
+                    string requestedPrinter = data.ContainsKey("printer") ? data["printer"].ToString() : "Cashier";
+                    string printType = data.ContainsKey("type") ? data["type"].ToString().ToLower() : (requestedPrinter.Equals("Kot", StringComparison.OrdinalIgnoreCase) ? "kot" : "bill");
 
                     Dictionary<string, object> order = null;
                     if (data.ContainsKey("order") && data["order"] is Dictionary<string, object>) {
@@ -137,15 +137,15 @@ namespace VelreLin {
                         order = data;
                     }
 
-                    bool isKOT = preType.Equals("Kot", StringComparison.OrdinalIgnoreCase) || directive == "kot";
+                    bool isKOT = requestedPrinter.Equals("Kot", StringComparison.OrdinalIgnoreCase) || printType == "kot";
                     string targetPrinter = isKOT ? config.KotPrinter : config.CashierPrinter;
 
-                    if (!string.IsNullOrEmpty(preType) && !preType.Equals("Cashier", StringComparison.OrdinalIgnoreCase) && !preType.Equals("Kot", StringComparison.OrdinalIgnoreCase)) {
-                        targetPrinter = preType; // override custom name if passed
+                    if (!string.IsNullOrEmpty(requestedPrinter) && !requestedPrinter.Equals("Cashier", StringComparison.OrdinalIgnoreCase) && !requestedPrinter.Equals("Kot", StringComparison.OrdinalIgnoreCase)) {
+                        targetPrinter = requestedPrinter; // override custom name if passed
                     }
 
                     bool success = false;
-                    if (directive == "kot") {
+                    if (printType == "kot") {
                         success = PrintKotSlip(targetPrinter, order);
                     } else {
                         success = PrintCustomerBill(targetPrinter, order);
@@ -154,7 +154,7 @@ namespace VelreLin {
                     result = new {
                         success = success,
                         printer = targetPrinter,
-                        type = directive,
+                        type = printType,
                         message = success ? "Printed successfully without popup" : "Spooler error sending to " + targetPrinter
                     };
                 } else {
